@@ -58,12 +58,12 @@ namespace FbVersionCheker
             if(args.Length<1)
                 return 205;
             var currentVersion = GetVersion(readToEnd);
+            if (string.IsNullOrEmpty(currentVersion))
+                return 204;
             // The argument goes in as the first version, so a part result is 1 when the argument
             // is newer than the installed version. For example, "2.5.1" against "2.5.0" gives
             // [0,0,1], and Main returns 1.
             var result = CompareVersion(args[0],currentVersion);
-            // An empty list also yields 0. This happens when GetVersion found no version text,
-            // because an empty string splits into zero parts.
             return result.FirstOrDefault(resultItem=>resultItem!=0); //returns the firts result item not equal to 0 => if all element in result are 0 this function return 0
 
         }

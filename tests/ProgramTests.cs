@@ -38,6 +38,16 @@ namespace FbVersionCheker.Tests
             return registry;
         }
 
+        // An instance folder whose bin/gsec.exe is a script that writes the given text to standard error.
+        static string Instance(string errorOutput)
+        {
+            var instance = TempFolder();
+            var gsec = Directory.CreateDirectory(instance + "bin").FullName + "/gsec.exe";
+            File.WriteAllText(gsec, $"#!/bin/sh\nprintf '{errorOutput}' >&2\n");
+            File.SetUnixFileMode(gsec, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+            return instance;
+        }
+
         [Theory]
         [InlineData("3.0", 0)]
         [InlineData("3.1", 1)]
@@ -51,11 +61,7 @@ namespace FbVersionCheker.Tests
         public void PartThatIsNoNumber()
         {
             Assert.Equal(100, Run("stubs/registry", "3.x"));
-            var instance = TempFolder();
-            var gsec = Directory.CreateDirectory(instance + "bin").FullName + "/gsec.exe";
-            File.WriteAllText(gsec, "#!/bin/sh\nprintf 'Firebird 3.x\\r\\n' >&2\n");
-            File.SetUnixFileMode(gsec, UnixFileMode.UserRead | UnixFileMode.UserExecute);
-            Assert.Equal(101, Run(Registry(instance), "3.0"));
+            Assert.Equal(101, Run(Registry(Instance("Firebird 3.x\\r\\n")), "3.0"));
         }
 
         [Fact]
@@ -71,6 +77,7 @@ namespace FbVersionCheker.Tests
             Assert.Equal(202, Run(Registry(""), "3.0"));
             Assert.Equal(203, Run(Registry(TempFolder() + "missing/"), "3.0"));
             Assert.Equal(204, Run(Registry(TempFolder()), "3.0"));
+            Assert.Equal(204, Run(Registry(Instance("unavailable\\r\\n")), "3.0"));
         }
     }
 }
