@@ -71,11 +71,11 @@ namespace FbVersionCheker
         private static IEnumerable<int> CompareVersion(string currentVersion, string targetVersion)
         {
             var currentVersionSplit = currentVersion.Split(new[]{'.'},StringSplitOptions.RemoveEmptyEntries);
-            var targetVersionSpolit = targetVersion.Split(new[] { '.' }, StringSplitOptions.RemoveEmptyEntries);
+            var targetVersionSplit = targetVersion.Split(new[] { '.' }, StringSplitOptions.RemoveEmptyEntries);
             //only compare as many parts as the fewer version has (since the other versions should be supserior or inferior depending on the comparison result on the comon parts)
-            int longestVersionLength = currentVersionSplit.Length>targetVersionSpolit.Length ? targetVersionSpolit.Length : currentVersionSplit.Length;
+            int shortestVersionLength = currentVersionSplit.Length>targetVersionSplit.Length ? targetVersionSplit.Length : currentVersionSplit.Length;
             IList<int> result = new List<int>();
-            for (int i = 0; i < longestVersionLength; i++)
+            for (int i = 0; i < shortestVersionLength; i++)
             {
                 int currentVersionPart;
                 try
@@ -93,7 +93,7 @@ namespace FbVersionCheker
                 int targetVersionPart;
                 try
                 {
-                    targetVersionPart = int.Parse(targetVersionSpolit[i]);
+                    targetVersionPart = int.Parse(targetVersionSplit[i]);
                 }
                 catch (Exception)
                 {
