@@ -68,19 +68,19 @@ namespace FbVersionCheker
 
         }
 
-        private static IEnumerable<int> CompareVersion(string currentVersion, string targetVersion)
+        private static IEnumerable<int> CompareVersion(string targetVersion, string currentVersion)
         {
-            var currentVersionSplit = currentVersion.Split(new[]{'.'},StringSplitOptions.RemoveEmptyEntries);
-            var targetVersionSplit = targetVersion.Split(new[] { '.' }, StringSplitOptions.RemoveEmptyEntries);
+            var targetVersionSplit = targetVersion.Split(new[]{'.'},StringSplitOptions.RemoveEmptyEntries);
+            var currentVersionSplit = currentVersion.Split(new[] { '.' }, StringSplitOptions.RemoveEmptyEntries);
             //only compare as many parts as the fewer version has (since the other versions should be supserior or inferior depending on the comparison result on the comon parts)
-            int shortestVersionLength = currentVersionSplit.Length>targetVersionSplit.Length ? targetVersionSplit.Length : currentVersionSplit.Length;
+            int shortestVersionLength = targetVersionSplit.Length>currentVersionSplit.Length ? currentVersionSplit.Length : targetVersionSplit.Length;
             IList<int> result = new List<int>();
             for (int i = 0; i < shortestVersionLength; i++)
             {
-                int currentVersionPart;
+                int targetVersionPart;
                 try
                 {
-                    currentVersionPart = int.Parse(currentVersionSplit[i]);
+                    targetVersionPart = int.Parse(targetVersionSplit[i]);
                 }
                 catch (Exception)
                 {
@@ -90,17 +90,17 @@ namespace FbVersionCheker
                     result.Add(100);
                     return result;
                 }
-                int targetVersionPart;
+                int currentVersionPart;
                 try
                 {
-                    targetVersionPart = int.Parse(targetVersionSplit[i]);
+                    currentVersionPart = int.Parse(currentVersionSplit[i]);
                 }
                 catch (Exception)
                 {
                     result.Add(101);
                     return result;
                 }
-                result.Add(currentVersionPart.CompareTo(targetVersionPart)); // the result is 0 if the versions are equal, -1 if the currentVersionPart is lower than the targetVersion part and 1 in the other case
+                result.Add(targetVersionPart.CompareTo(currentVersionPart)); // the result is 0 if the versions are equal, -1 if the targetVersionPart is lower than the currentVersion part and 1 in the other case
             }
             return result;
         }
