@@ -53,11 +53,11 @@ namespace FbVersionCheker
             gsecInformation.Start();
             // The error stream is read to its end before waiting, so the tool can finish writing
             // before the program waits for it to exit.
-            var readToEnd = gsecInformation.StandardError.ReadToEnd();
+            var errorOutput = gsecInformation.StandardError.ReadToEnd();
             gsecInformation.WaitForExit();
             if(args.Length<1)
                 return 205;
-            var currentVersion = GetVersion(readToEnd);
+            var currentVersion = GetVersion(errorOutput);
             if (string.IsNullOrEmpty(currentVersion))
                 return 204;
             // The argument goes in as the first version, so a part result is 1 when the argument
